@@ -1,0 +1,10 @@
+namespace Donustur.Core.Models;
+
+public enum ConversionTaskStatus
+{
+    Queued,
+    Running,
+    Completed,
+    Failed,
+    Cancelled
+}
