@@ -18,7 +18,7 @@ public static class FileUtils
             return "0 B";
         }
 
-        var logValue = Math.Log(bytes, 1024);
+        var logValue = System.Math.Log(bytes, 1024);
         var index = (int)logValue;
         if (index >= SizeSuffixes.Length)
         {

@@ -36,7 +36,7 @@ public sealed class ConversionDispatcher
     {
         return await Task.Run(async () =>
         {
-            task.Status = ConversionTaskStatus.Processing;
+            task.Status = ConversionTaskStatus.Running;
             _officeEngine.SetCustomPath(preferences.CustomLibreOfficePath);
             _officeEngine.SetCustomPandocPath(preferences.CustomPandocPath);
             _mediaEngine.SetCustomPath(preferences.CustomFfmpegPath);
