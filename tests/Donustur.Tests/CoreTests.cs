@@ -105,6 +105,7 @@ public class CoreTests
         var image = TestFiles.Image(dir, "a.png");
 
         await TestFiles.RunTask("jpg", new[] { image }, history: history);
+        TestFiles.Eventually(() => new HistoryStore(path).Entries.Count == 1);
         await TestFiles.RunTask("jpg", new[] { Path.Combine(dir, "yok.png") }, history: history);
 
         var failed = history.Entries[0];
@@ -125,18 +126,21 @@ public class CoreTests
     {
         var path = Path.Combine(TestFiles.NewDir(), "history.json");
         var history = new HistoryStore(path);
+        var first = new HistoryEntry { Title = "ilk" };
+        history.Add(first);
+        TestFiles.Eventually(() => new HistoryStore(path).Entries.Count == 1);
+        history.Add(new HistoryEntry { Title = "ikinci" });
+        TestFiles.Eventually(() => new HistoryStore(path).Entries.Count == 2);
+        history.Remove(first.Id);
+        TestFiles.Eventually(() => new HistoryStore(path).Entries.Select(e => e.Title).SequenceEqual(new[] { "ikinci" }));
+        history.Clear();
+        TestFiles.Eventually(() => new HistoryStore(path).Entries.Count == 0);
+
         for (int i = 0; i < 105; i++)
             history.Add(new HistoryEntry { Title = "t" + i });
-
         Assert.Equal(100, history.Entries.Count);
         Assert.Equal("t104", history.Entries[0].Title);
         Assert.Equal("t5", history.Entries[^1].Title);
-
-        history.Remove(history.Entries[0].Id);
-        Assert.Equal("t103", history.Entries[0].Title);
-        history.Clear();
-        Assert.Empty(history.Entries);
-        TestFiles.Eventually(() => File.Exists(path) && new HistoryStore(path).Entries.Count == 0);
     }
 
     [Fact]
