@@ -51,4 +51,6 @@ if (entry != null)
     Console.WriteLine($"Geçmiş: {entry.FormatSummary}, {FileUtils.FormatBytes(entry.OriginalSizeBytes)} → {FileUtils.FormatBytes(entry.OutputSizeBytes)} ({FileUtils.FormatPercentChange(entry.OriginalSizeBytes, entry.OutputSizeBytes)})");
 }
 
+// Geçmiş ve ayarlar arka planda kaydedilir; süreç kayıt bitmeden kapanmasın
+await Task.Delay(500);
 return task.Status == ConversionTaskStatus.Completed ? 0 : 1;
