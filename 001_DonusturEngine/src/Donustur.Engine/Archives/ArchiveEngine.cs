@@ -178,10 +178,10 @@ public sealed class ArchiveEngine
 
                 if (Directory.Exists(input))
                 {
+                    Directory.CreateDirectory(target);
                     foreach (var dir in Directory.EnumerateDirectories(input, "*", SearchOption.AllDirectories))
                         Directory.CreateDirectory(Path.Combine(target, Path.GetRelativePath(input, dir)));
 
-                    Directory.CreateDirectory(target);
                     foreach (var file in Directory.EnumerateFiles(input, "*", SearchOption.AllDirectories))
                     {
                         token.ThrowIfCancellationRequested();
