@@ -1,4 +1,5 @@
 using Donustur.Core.Models;
+using Donustur.Engine;
 using Donustur.Engine.Documents;
 using Donustur.Engine.Media;
 using UglyToad.PdfPig;
@@ -61,8 +62,12 @@ public sealed class EnvironmentTests : IDisposable
         var dir = TestFiles.NewDir();
         var preferences = new AppPreferences { CustomFfmpegPath = Stub("bin/ffmpeg.exe"), CustomLibreOfficePath = Stub("bin/soffice.exe") };
 
-        var (audio, _) = await TestFiles.RunTask("flac", new[] { TestFiles.Media(dir, "ses.wav", false) }, preferences: preferences);
-        var (html, _) = await TestFiles.RunTask("html", new[] { TestFiles.Write(dir, "not.txt", "metin") }, preferences: preferences);
+        // Dağıtıcı uygulama açılırken kurulur; yollar sonradan kaydedilen ayarlarla gelir
+        var dispatcher = new ConversionDispatcher(new AppPreferences());
+        var audio = new ConversionTask { InputFiles = new[] { TestFiles.Media(dir, "ses.wav", false) }, TargetActionId = "flac" };
+        var html = new ConversionTask { InputFiles = new[] { TestFiles.Write(dir, "not.txt", "metin") }, TargetActionId = "html" };
+        await dispatcher.ExecuteTaskAsync(audio, preferences);
+        await dispatcher.ExecuteTaskAsync(html, preferences);
 
         Assert.Equal("flac", TestFiles.Streams(audio.OutputFiles[0]));
         Assert.Contains("LibreOffice", File.ReadAllText(html.OutputFiles[0]));
