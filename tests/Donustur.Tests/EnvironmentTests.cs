@@ -81,13 +81,13 @@ public sealed class EnvironmentTests : IDisposable
         var txt = TestFiles.Write(dir, "not.txt", "Yerleşik dönüştürücü");
 
         var html = System.Net.WebUtility.HtmlDecode(File.ReadAllText(await TestFiles.RunSingle("html", txt)));
-        var docx = DocxHelper.ExtractTextFromDocx(await TestFiles.RunSingle("docx", txt));
+        var docx = DocxHelper.ExtractTextFromDocx(await TestFiles.RunSingle("docx", TestFiles.Write(dir, "emoji.txt", "Yerleşik dönüştürücü 😀")));
         using var pdf = PdfDocument.Open(await TestFiles.RunSingle("pdf", txt));
         var (rtf, result) = await TestFiles.RunTask("pdf", new[] { TestFiles.Write(dir, "eski.rtf", "{\\rtf1 x}") });
 
         Assert.Contains("MathJax", html);
         Assert.Contains("<p>Yerleşik dönüştürücü</p>", html);
-        Assert.Equal("Yerleşik dönüştürücü", docx.Trim());
+        Assert.Equal("Yerleşik dönüştürücü 😀", docx.Trim());
         Assert.Equal("Yerleşik dönüştürücü", pdf.GetPage(1).Text);
         Assert.Equal(ConversionTaskStatus.Failed, rtf.Status);
         Assert.StartsWith("'RTF → PDF' dönüşümü için LibreOffice veya Pandoc gereklidir.", result.ErrorMessage);

@@ -121,11 +121,16 @@ public static class DocxHelper
     {
         if (string.IsNullOrEmpty(input)) return string.Empty;
         var sb = new StringBuilder(input.Length);
-        foreach (char c in input)
+        for (int i = 0; i < input.Length; i++)
         {
+            char c = input[i];
             if (c == '\t' || c == '\n' || c == '\r' || (c >= ' ' && c <= 0xD7FF) || (c >= 0xE000 && c <= 0xFFFD))
             {
                 sb.Append(c);
+            }
+            else if (char.IsSurrogatePair(input, i))
+            {
+                sb.Append(c).Append(input[++i]); // Temel düzlem dışı karakter (ör. emoji) iki yarısıyla korunur
             }
         }
         return sb.ToString();
