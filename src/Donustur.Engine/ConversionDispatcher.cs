@@ -83,108 +83,91 @@ public sealed class ConversionDispatcher
                 }
                 else if (action == "extract_folder")
                 {
-                    var extractedDirs = new List<string>();
                     foreach (var input in inputs)
                     {
-                        var outDir = await _archiveEngine.ExtractAsync(input, transaction, task.Options.ArchivePassword, progress, token);
-                        extractedDirs.Add(outDir);
+                        await _archiveEngine.ExtractAsync(input, transaction, task.Options.ArchivePassword, progress, token);
                     }
-                    var created = extractedDirs;
                 }
                 else if (action == "zip")
                 {
-                    var zipPath = await _archiveEngine.CreateZipAsync(inputs, transaction, null, progress, token);
-                    var created = new[] { zipPath };
+                    await _archiveEngine.CreateZipAsync(inputs, transaction, null, progress, token);
                 }
                 else if (action == "7z")
                 {
-                    var sevenZPath = await _archiveEngine.Create7zAsync(inputs, transaction, null, progress, token);
-                    var created = new[] { sevenZPath };
+                    await _archiveEngine.Create7zAsync(inputs, transaction, null, progress, token);
                 }
                 else if (action == "tar_gz")
                 {
-                    var tarGzPath = await _archiveEngine.CreateTarGzAsync(inputs, transaction, null, progress, token);
-                    var created = new[] { tarGzPath };
+                    await _archiveEngine.CreateTarGzAsync(inputs, transaction, null, progress, token);
                 }
                 else if (action == "copy_folder")
                 {
-                    var copiedPath = await _archiveEngine.CollectToFolderAsync(inputs, transaction, progress, token);
-                    var created = new[] { copiedPath };
+                    await _archiveEngine.CollectToFolderAsync(inputs, transaction, progress, token);
                 }
                 else if (action == "pdf_merge")
                 {
                     if (inputs.All(FormatCatalog.IsImage))
                     {
-                        var images = await _imageEngine.ConvertImagesAsync(inputs, "pdf", transaction, task.Options, progress, token);
+                        await _imageEngine.ConvertImagesAsync(inputs, "pdf", transaction, task.Options, progress, token);
                     }
                     else
                     {
                         var pdfPaths = inputs.Where(f => FormatCatalog.IsPdf(f) || FormatCatalog.IsImage(f)).ToList();
                         if (pdfPaths.Count == 0)
                             throw new InvalidOperationException("PDF olarak birleştirmek için en az bir PDF veya görsel dosyası seçilmelidir.");
-                        var mergedPdf = await _pdfEngine.MergePdfsAsync(pdfPaths, transaction, null, progress, token);
-                        var created = new[] { mergedPdf };
+                        await _pdfEngine.MergePdfsAsync(pdfPaths, transaction, null, progress, token);
                     }
                 }
                 else if (action == "pdf_split")
                 {
-                    var splitFiles = new List<string>();
                     foreach (var pdf in inputs.Where(FormatCatalog.IsPdf))
                     {
-                        var parts = await _pdfEngine.SplitPdfAsync(pdf, transaction, progress, token);
-                        splitFiles.AddRange(parts);
+                        await _pdfEngine.SplitPdfAsync(pdf, transaction, progress, token);
                     }
                 }
                 else if (action == "pdf_to_txt")
                 {
-                    var createdAll = new List<string>();
                     foreach (var pdf in inputs)
                     {
-                        var txt = await _pdfEngine.ExtractTextAsync(pdf, transaction, progress, token);
-                        createdAll.Add(txt);
+                        await _pdfEngine.ExtractTextAsync(pdf, transaction, progress, token);
                     }
                 }
                 else if (action == "pdf_to_docx")
                 {
-                    var createdAll = new List<string>();
                     foreach (var pdf in inputs)
                     {
-                        var docx = await _pdfEngine.ConvertToDocxAsync(pdf, transaction, progress, token);
-                        createdAll.Add(docx);
+                        await _pdfEngine.ConvertToDocxAsync(pdf, transaction, progress, token);
                     }
                 }
                 else if (action is "pdf_to_images" or "pdf_to_jpg")
                 {
                     var format = action == "pdf_to_jpg" ? "jpg" : "png";
-                    var createdAll = new List<string>();
                     foreach (var pdf in inputs)
                     {
-                        var imgs = await _pdfEngine.ExtractImagesAsync(pdf, transaction, progress, token, format);
-                        createdAll.AddRange(imgs);
+                        await _pdfEngine.ExtractImagesAsync(pdf, transaction, progress, token, format);
                     }
                 }
                 else if (inputs.All(FormatCatalog.IsImage) && action is "png" or "jpg" or "ico" or "bmp" or "gif" or "pdf" or "webp" or "avif" or "tiff" or "compress_image")
                 {
-                    var images = await _imageEngine.ConvertImagesAsync(inputs, action, transaction, task.Options, progress, token);
+                    await _imageEngine.ConvertImagesAsync(inputs, action, transaction, task.Options, progress, token);
                 }
                 else if (inputs.Any(FormatCatalog.IsVideo) || inputs.Any(FormatCatalog.IsAudio) ||
                          action is "mp4" or "mp3" or "wav" or "mkv" or "aac" or "ogg" or "flac" or "webm" or "compress_video" or "compress_audio")
                 {
-                    var converted = await _mediaEngine.ConvertMediaAsync(inputs, action, transaction, task.Options, progress, token);
+                    await _mediaEngine.ConvertMediaAsync(inputs, action, transaction, task.Options, progress, token);
                 }
                 else if (inputs.All(FormatCatalog.IsDocument) || action is "docx" or "txt" or "html")
                 {
-                    var documents = await _officeEngine.ConvertDocumentsAsync(inputs, action, transaction, progress, token);
+                    await _officeEngine.ConvertDocumentsAsync(inputs, action, transaction, progress, token);
                 }
                 else if (action is "png" or "jpg" or "webp" or "avif" or "ico" or "compress_image")
                 {
-                    var images = await _imageEngine.ConvertImagesAsync(inputs, action, transaction, task.Options, progress, token);
+                    await _imageEngine.ConvertImagesAsync(inputs, action, transaction, task.Options, progress, token);
                 }
                 else
                 {
                     // Unknown fallback
-                    var zipPath = await _archiveEngine.CreateZipAsync(inputs, transaction, null, progress, token);
-                    var created = new[] { zipPath };
+                    await _archiveEngine.CreateZipAsync(inputs, transaction, null, progress, token);
                 }
 
                 var finalFiles = transaction.CommitTo(destinationFolder, task.Options.OverwriteExisting);
