@@ -305,9 +305,9 @@ public sealed class PdfEngine
         // 1. Try the advanced PdfPig Spatial Content Order Text Extractor
         try
         {
-            string format = UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(page);
-            if (!string.IsNullOrWhiteSpace(format))
-                return format;
+            string text = UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(page);
+            if (!string.IsNullOrWhiteSpace(text))
+                return text;
         }
         catch { }
 

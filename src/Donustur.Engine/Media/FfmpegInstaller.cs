@@ -70,8 +70,8 @@ public static class FfmpegInstaller
             {
                 progress?.Report("FFmpeg, Windows Paket Yöneticisi (winget) ile indiriliyor...");
                 string args = "install --id Gyan.FFmpeg.Essentials --accept-package-agreements --accept-source-agreements --silent";
-                var os = await ProcessRunner.RunAsync(winget, args, null, progress, token);
-                if (os.ExitCode == 0)
+                var result = await ProcessRunner.RunAsync(winget, args, null, progress, token);
+                if (result.ExitCode == 0)
                 {
                     existing = mediaEngine.ResolveFfmpegPath();
                     if (existing != null)

@@ -88,10 +88,8 @@ public sealed class MediaEngine
         }
 
         // 4. PATH ortam değişkeninde doğrudan ara
-        string[] targets = { "Process", "User", "Machine" };
-        foreach (var targetStr in targets)
+        foreach (var target in new[] { EnvironmentVariableTarget.Process, EnvironmentVariableTarget.User, EnvironmentVariableTarget.Machine })
         {
-            var target = Enum.Parse<EnvironmentVariableTarget>(targetStr);
             try
             {
                 string? path = Environment.GetEnvironmentVariable("PATH", target);
