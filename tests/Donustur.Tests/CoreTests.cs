@@ -141,6 +141,7 @@ public class CoreTests
         Assert.Equal(100, history.Entries.Count);
         Assert.Equal("t104", history.Entries[0].Title);
         Assert.Equal("t5", history.Entries[^1].Title);
+        TestFiles.Eventually(() => new HistoryStore(path).Entries.Select(e => e.Title).SequenceEqual(history.Entries.Select(e => e.Title)));
     }
 
     [Fact]
@@ -152,6 +153,8 @@ public class CoreTests
         Assert.Equal("SameAsSource", store.Current.OutputDirectoryMode);
         TestFiles.Eventually(() => File.Exists(path));
 
+        for (int quality = 10; quality < 60; quality++)
+            store.Save(new AppPreferences { DefaultImageQuality = quality });
         store.Save(new AppPreferences { DefaultImageQuality = 60, OutputDirectoryMode = "Custom", CustomFfmpegPath = "/x/ffmpeg.exe" });
         TestFiles.Eventually(() => new PreferencesStore(path).Current.DefaultImageQuality == 60);
         var reloaded = new PreferencesStore(path).Current;

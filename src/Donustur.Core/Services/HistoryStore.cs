@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Donustur.Core.Services;
@@ -25,7 +26,9 @@ public sealed class HistoryStore
 {
     private readonly List<HistoryEntry> _entries = new();
     private readonly object _lock = new();
+    private readonly object _saveLock = new();
     private readonly string _filePath;
+    private long _saveVersion;
 
     public IReadOnlyList<HistoryEntry> Entries
     {
@@ -124,28 +127,35 @@ public sealed class HistoryStore
     private void SaveInternal()
     {
         List<HistoryEntry> snapshot;
+        long version;
         lock (_lock)
         {
             snapshot = _entries.ToList();
+            version = ++_saveVersion;
         }
 
         Task.Run(() =>
         {
-            try
+            // Kayıtlar sırayla yazılır; ardından daha yeni bir anlık görüntü geldiyse eskisi yazılmaz
+            lock (_saveLock)
             {
-                var dir = Path.GetDirectoryName(_filePath);
-                if (!Directory.Exists(dir))
+                if (version != Interlocked.Read(ref _saveVersion)) return;
+                try
                 {
-                    Directory.CreateDirectory(dir!);
-                }
+                    var dir = Path.GetDirectoryName(_filePath);
+                    if (!Directory.Exists(dir))
+                    {
+                        Directory.CreateDirectory(dir!);
+                    }
 
-                var json = JsonSerializer.Serialize(snapshot, JsonOptions);
-                var temp = _filePath + ".tmp";
-                File.WriteAllText(temp, json);
-                File.Move(temp, _filePath, overwrite: true);
-            }
-            catch
-            {
+                    var json = JsonSerializer.Serialize(snapshot, JsonOptions);
+                    var temp = _filePath + ".tmp";
+                    File.WriteAllText(temp, json);
+                    File.Move(temp, _filePath, overwrite: true);
+                }
+                catch
+                {
+                }
             }
         });
     }

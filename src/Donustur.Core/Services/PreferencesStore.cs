@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Donustur.Core.Models;
 
@@ -9,7 +10,9 @@ namespace Donustur.Core.Services;
 public sealed class PreferencesStore
 {
     private readonly string _filePath;
+    private readonly object _saveLock = new();
     private AppPreferences _current;
+    private long _saveVersion;
 
     public AppPreferences Current => _current;
 
@@ -59,24 +62,30 @@ public sealed class PreferencesStore
     {
         _current = preferences;
         Changed?.Invoke(_current);
+        var version = Interlocked.Increment(ref _saveVersion);
 
         Task.Run(() =>
         {
-            try
+            // Kayıtlar sırayla yazılır; ardından daha yeni bir kayıt geldiyse eskisi yazılmaz
+            lock (_saveLock)
             {
-                var dir = Path.GetDirectoryName(_filePath);
-                if (!Directory.Exists(dir))
+                if (version != Interlocked.Read(ref _saveVersion)) return;
+                try
                 {
-                    Directory.CreateDirectory(dir!);
-                }
+                    var dir = Path.GetDirectoryName(_filePath);
+                    if (!Directory.Exists(dir))
+                    {
+                        Directory.CreateDirectory(dir!);
+                    }
 
-                var json = JsonSerializer.Serialize(preferences, JsonOptions);
-                var temp = _filePath + ".tmp";
-                File.WriteAllText(temp, json);
-                File.Move(temp, _filePath, overwrite: true);
-            }
-            catch
-            {
+                    var json = JsonSerializer.Serialize(preferences, JsonOptions);
+                    var temp = _filePath + ".tmp";
+                    File.WriteAllText(temp, json);
+                    File.Move(temp, _filePath, overwrite: true);
+                }
+                catch
+                {
+                }
             }
         });
     }
