@@ -32,6 +32,10 @@ public sealed class EnvironmentTests : IDisposable
     [Fact]
     public async Task Media_conversion_installs_missing_ffmpeg_through_winget()
     {
+        UsePath();
+        using var cancellation = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => FfmpegInstaller.EnsureOrInstallFfmpegAsync(new MediaEngine(), new CancelOnReport(cancellation), cancellation.Token));
+
         UsePath(Stub("winget"));
         var input = TestFiles.Media(TestFiles.NewDir(), "ses.wav", false);
         Assert.Null(new MediaEngine().ResolveFfmpegPath());
@@ -48,6 +52,8 @@ public sealed class EnvironmentTests : IDisposable
         UsePath(Stub("winget"));
         var engine = new PandocEngine();
         Assert.Null(engine.ResolvePandocPath());
+        using var cancellation = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PandocInstaller.EnsureOrInstallPandocAsync(engine, new CancelOnReport(cancellation), cancellation.Token));
 
         var path = await PandocInstaller.EnsureOrInstallPandocAsync(engine);
 
@@ -107,10 +113,19 @@ public sealed class EnvironmentTests : IDisposable
         Assert.Equal(ConversionTaskStatus.Cancelled, task.Status);
         Assert.Equal(2, Directory.GetFiles(dir).Length);
         Assert.Equal(before, Directory.GetDirectories(stagingRoot));
+
+        // LibreOffice çalışırken iptal: yedek dönüştürücülere geçilmez
+        UsePath();
+        using var whileConverting = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+        var (document, _) = await TestFiles.RunTask("pdf", new[] { TestFiles.Write(TestFiles.NewDir(), "eski.rtf", "{\\rtf1 x}") },
+            preferences: new AppPreferences { CustomLibreOfficePath = Stub("bin/soffice.exe") }, token: whileConverting.Token);
+        Assert.Equal(ConversionTaskStatus.Cancelled, document.Status);
+        Assert.Equal(before, Directory.GetDirectories(stagingRoot));
     }
 
-    private sealed class CancelOnReport(CancellationTokenSource cancellation) : IProgress<double>
+    private sealed class CancelOnReport(CancellationTokenSource cancellation) : IProgress<double>, IProgress<string>
     {
         public void Report(double value) => cancellation.Cancel();
+        public void Report(string value) => cancellation.Cancel();
     }
 }

@@ -1,4 +1,6 @@
 using Donustur.Core.Models;
+using Donustur.Core.Transactions;
+using Donustur.Engine.Images;
 using ImageMagick;
 using UglyToad.PdfPig;
 
@@ -24,6 +26,19 @@ public class ImageTests
         using var image = new MagickImage(output);
         Assert.Equal(format, image.Format);
         Assert.Equal(width, image.Width);
+    }
+
+    [Fact]
+    public async Task Format_outside_the_map_is_written_in_that_format()
+    {
+        var input = TestFiles.Image(TestFiles.NewDir(), "foto.png");
+        using var transaction = new ExportTransaction();
+
+        var output = Assert.Single(await new ImageMagickEngine().ConvertImagesAsync(new[] { input }, "svg", transaction, new ConversionOptions()));
+
+        Assert.EndsWith("foto.svg", output);
+        using var image = new MagickImage(output);
+        Assert.Equal(MagickFormat.Svg, image.Format);
     }
 
     [Fact]

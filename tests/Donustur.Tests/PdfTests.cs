@@ -1,3 +1,4 @@
+using Donustur.Core.Models;
 using Donustur.Engine.Documents;
 using ImageMagick;
 using UglyToad.PdfPig;
@@ -78,5 +79,14 @@ public class PdfTests
         Assert.Equal((format, 64u, 32u), (embedded.Format, embedded.Width, embedded.Height));
         Assert.Equal((format, 1240u, 1754u), (drawn.Format, drawn.Width, drawn.Height));
         Assert.True(drawn.TotalColors > 2);
+
+        // Gömülü JPEG'in başlığı bozuk: görsel okunamaz, sayfa metin olarak çizilip başarı sayılmaz
+        var brokenPdf = await TestFiles.RunSingle("pdf", TestFiles.Image(dir, "bozuk.jpg"));
+        var bytes = File.ReadAllBytes(brokenPdf);
+        bytes.AsSpan(bytes.AsSpan().IndexOf(new byte[] { 0xFF, 0xD8, 0xFF }), 16).Clear();
+        File.WriteAllBytes(brokenPdf, bytes);
+        var (broken, result) = await TestFiles.RunTask(action, new[] { brokenPdf });
+        Assert.Equal(ConversionTaskStatus.Failed, broken.Status);
+        Assert.StartsWith("Sayfa 1 içindeki bir görsel okunamadı", result.ErrorMessage);
     }
 }

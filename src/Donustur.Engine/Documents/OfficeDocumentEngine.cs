@@ -199,7 +199,7 @@ public sealed class OfficeDocumentEngine
             File.Move(outFiles[0], staging, overwrite: true);
             return staging;
         }
-        catch
+        catch when (!token.IsCancellationRequested)
         {
             return null;
         }

@@ -62,7 +62,7 @@ public static class PandocInstaller
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!token.IsCancellationRequested)
                     {
                         progress?.Report($"✕ Pandoc kurulum hatası: {ex.Message}");
                     }

@@ -277,7 +277,10 @@ public sealed class PdfEngine
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        throw new InvalidOperationException($"Sayfa {p} içindeki bir görsel okunamadı: {ex.Message}", ex);
+                    }
                 }
 
                 // No images on this page? render a text image instead!

@@ -89,6 +89,7 @@ public static class ProcessRunner
         });
 
         await process.WaitForExitAsync(token);
+        token.ThrowIfCancellationRequested(); // İptalle sonlandırılan süreç, aracın hatası sayılmaz
         return new ProcessOutput(process.ExitCode, stdOut.ToString(), stdErr.ToString());
     }
 }

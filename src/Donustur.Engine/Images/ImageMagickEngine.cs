@@ -175,7 +175,7 @@ public sealed class ImageMagickEngine
             "ico" => MagickFormat.Ico,
             "gif" => MagickFormat.Gif,
             "pdf" => MagickFormat.Pdf,
-            _ => MagickFormat.Png
+            _ => MagickFormat.Unknown // Haritada olmayan biçimi Magick dosya uzantısından seçer
         };
     }
 }

@@ -81,7 +81,7 @@ public static class FfmpegInstaller
                     }
                 }
             }
-            catch
+            catch when (!token.IsCancellationRequested)
             {
                 // winget başarısız olursa GitHub üzerinden portable FFmpeg indir
             }
@@ -149,7 +149,7 @@ public static class FfmpegInstaller
                 return targetExePath;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!token.IsCancellationRequested)
         {
             progress?.Report("✕ FFmpeg indirme hatası: " + ex.Message);
         }
